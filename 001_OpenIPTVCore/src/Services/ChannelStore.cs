@@ -1,0 +1,3 @@
+using OpenIPTV.Core.Models;
+
+namespace OpenIPTV.Core.Services;
