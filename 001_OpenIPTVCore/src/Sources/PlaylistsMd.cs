@@ -11,7 +11,7 @@ public static partial class PlaylistsMdParser
     [GeneratedRegex(@"(https?://[^\s<>`""')]+/(categories|countries|languages)/([A-Za-z0-9_-]+)\.m3u)")]
     private static partial Regex LinkRx();
 
-    public static List<(string dimension, string code, string url)> Parse(string text)
+    public static List<(string Kind, string Label, string Url)> Parse(string text)
     {
         var seen = new HashSet<string>();
         var rows = new List<(string, string, string)>();

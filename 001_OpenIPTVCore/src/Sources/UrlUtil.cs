@@ -27,7 +27,7 @@ public static partial class UrlUtil
         return url.TrimEnd('/');
     }
 
-    public static (string owner, string repo) ParseGithubRepo(string url)
+    public static (string Owner, string Repo) ParseGithubRepo(string url)
     {
         var m = GithubRepo().Match(url.Trim());
         if (!m.Success)
