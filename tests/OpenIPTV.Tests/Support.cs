@@ -41,3 +41,79 @@ static class Support
     public static IReadOnlyList<ChannelRow> All(CatalogService c, string text = "") =>
         c.Search(new ChannelQuery { Text = text, Status = StatusFilter.All }).Rows;
 }
+
+/// <summary>An HTTP server on 127.0.0.1 serving <see cref="Files"/> by path; other paths answer 404.</summary>
+sealed class LoopbackServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public Dictionary<string, string> Files { get; } = [];
+    public int Port { get; }
+
+    public LoopbackServer()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public string Url(string path) => $"http://127.0.0.1:{Port}{path}";
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); } catch { return; }
+            string? body;
+            lock (Files) Files.TryGetValue(ctx.Request.Url!.AbsolutePath, out body);
+            ctx.Response.StatusCode = body is null ? 404 : 200;
+            var bytes = System.Text.Encoding.UTF8.GetBytes(body ?? "");
+            try { await ctx.Response.OutputStream.WriteAsync(bytes); ctx.Response.Close(); } catch { }
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
+/// <summary>A sync agent on a temporary data folder, wired as the host wires it.</summary>
+sealed class AgentRig : IDisposable
+{
+    public LoopbackServer Server { get; } = new();
+    public JsonStore Store { get; } = new(Support.TempDir());
+    public CatalogService Catalog { get; }
+    public AppSettings Settings { get; } = new();
+    public List<SourceConfig> Sources { get; } = [];
+    public IReadOnlyDictionary<string, string> Recorded { get; private set; } = new Dictionary<string, string>();
+    public SyncAgent Agent { get; }
+
+    /// <summary>One live stream, one that answers 404.</summary>
+    public AgentRig()
+    {
+        Server.Files["/live.m3u8"] = "#EXTM3U";
+        Server.Files["/list.m3u"] = $"#EXTINF:-1 tvg-id=\"live.us\",Live\n{Server.Url("/live.m3u8")}\n" +
+                                    $"#EXTINF:-1 tvg-id=\"dead.us\",Dead\n{Server.Url("/dead.m3u8")}\n";
+        Sources.Add(Support.Source("m3u", Server.Url("/list.m3u"), "pl"));
+        Catalog = new CatalogService(Store);
+        Agent = NewAgent();
+    }
+
+    public SyncAgent NewAgent() => new(Catalog, Store, () => Settings, () => Sources, (_, d) => Recorded = d);
+
+    public async Task<SyncRun> SyncAsync()
+    {
+        var done = new TaskCompletionSource<SyncRun>();
+        Agent.RunFinished += r => done.TrySetResult(r);
+        Assert.True(Agent.RunNow("manual"));
+        return await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
+    }
+
+    public void Dispose()
+    {
+        Agent.Dispose();
+        Server.Dispose();
+    }
+}

@@ -4,7 +4,7 @@ using OpenIPTV.Core.Models;
 namespace OpenIPTV.Core.Storage;
 
 /// <summary>
-/// The data folder: catalog, settings and sources as JSON files, plus the plain-text log. A missing
+/// The data folder: catalog, settings, sources and sync history as JSON files, plus the plain-text log. A missing
 /// file reads as its empty or default value.
 /// </summary>
 public sealed class JsonStore
@@ -23,6 +23,8 @@ public sealed class JsonStore
     public void SaveSettings(AppSettings s) => Save("settings.json", s);
     public List<SourceConfig> LoadSources() => Load("sources.json", SourceConfig.Defaults);
     public void SaveSources(IEnumerable<SourceConfig> sources) => Save("sources.json", sources);
+    public List<SyncRun> LoadHistory() => Load("history.json", () => new List<SyncRun>());
+    public void SaveHistory(IEnumerable<SyncRun> runs) => Save("history.json", runs);
 
     /// <summary>Several threads (agent, harvester, UI) log at once, so lines are written under a lock.</summary>
     public void AppendLog(string line)
