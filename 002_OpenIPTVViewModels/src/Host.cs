@@ -1,8 +1,5 @@
 namespace OpenIPTV.ViewModels;
 
-/// <summary>Snippet playback state.</summary>
-public enum PlayerState { Idle, Opening, Buffering, Playing, Paused, Stopped, Ended, Error }
-
 /// <summary>
 /// The platform's embedded player. Events may arrive on any thread; the view must
 /// marshal them (via <see cref="IUiServices.Post"/>).
