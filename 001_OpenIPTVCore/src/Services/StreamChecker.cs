@@ -48,8 +48,10 @@ public sealed class StreamChecker : IDisposable
         {
             return (Availability.Inactive, "timeout");
         }
-        catch (Exception ex) when (ex is HttpRequestException or SocketException or IOException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            // A stream that cannot be probed at all (network error, malformed host, …) counts as
+            // down; it must not end the other probes of the run.
             return (Availability.Inactive, "network error: " + (ex.InnerException ?? ex).Message);
         }
     }
