@@ -3,7 +3,8 @@ using System.Text.RegularExpressions;
 namespace OpenIPTV.Core.Sources;
 
 /// <summary>
-/// Finds playlist links in a markdown catalogue as (dimension, code, url) triples, each URL once.
+/// Finds playlist links in a markdown catalogue as (kind, label, url) triples — the directory, the
+/// playlist code and the link — each URL once.
 /// </summary>
 public static partial class PlaylistsMdParser
 {
