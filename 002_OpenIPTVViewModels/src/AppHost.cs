@@ -25,7 +25,7 @@ public sealed class AppHost : IDisposable
         _sources = Store.LoadSources();
         Catalog = new CatalogService(Store);
         Catalog.Load();
-        Agent = new SyncAgent(Catalog, Store, () => Settings, () => Sources, RecordSourceRuns);
+        Agent = new SyncAgent(Catalog, Store, () => Settings, () => Sources, RecordSourceRuns) { UserAgent = "OpenIPTV/" + Version };
     }
 
     public static string Version { get; } = typeof(AppHost).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";

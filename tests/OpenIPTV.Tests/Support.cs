@@ -47,6 +47,10 @@ sealed class LoopbackServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     public Dictionary<string, string> Files { get; } = [];
+    /// <summary>The User-Agent each path was last asked with.</summary>
+    public System.Collections.Concurrent.ConcurrentDictionary<string, string?> UserAgents { get; } = [];
+    /// <summary>How long each answer waits; requests are answered one at a time.</summary>
+    public int DelayMs { get; set; }
     public int Port { get; }
 
     public LoopbackServer()
@@ -70,6 +74,8 @@ sealed class LoopbackServer : IDisposable
             try { ctx = await _listener.GetContextAsync(); } catch { return; }
             string? body;
             lock (Files) Files.TryGetValue(ctx.Request.Url!.AbsolutePath, out body);
+            UserAgents[ctx.Request.Url!.AbsolutePath] = ctx.Request.UserAgent;
+            await Task.Delay(DelayMs);
             ctx.Response.StatusCode = body is null ? 404 : 200;
             var bytes = System.Text.Encoding.UTF8.GetBytes(body ?? "");
             try { await ctx.Response.OutputStream.WriteAsync(bytes); ctx.Response.Close(); } catch { }

@@ -50,7 +50,11 @@ sealed class VmRig : IDisposable
     public AppHost Host { get; private set; }
     public MainViewModel Vm { get; private set; }
 
-    public VmRig(bool checkStreams = true)
+    private readonly TimeSpan? _debounce = TimeSpan.FromMilliseconds(20);
+
+    /// <param name="slowChecks">Each answer takes 150 ms and streams are checked one at a time, so the
+    /// check phase lasts seconds; the window then keeps the program's own delays.</param>
+    public VmRig(bool checkStreams = true, bool slowChecks = false)
     {
         Server.Files["/live.m3u8"] = "#EXTM3U";
         var pl = new System.Text.StringBuilder();
@@ -61,14 +65,15 @@ sealed class VmRig : IDisposable
         Server.Files["/list.m3u"] = pl.ToString();
         var store = new JsonStore(Dir);
         store.SaveSources([Support.Source("m3u", Server.Url("/list.m3u"), "loopback")]);
-        store.SaveSettings(new AppSettings { CheckStreamsOnSync = checkStreams, PlayerNetworkCachingMs = 700 });
+        store.SaveSettings(new AppSettings { CheckStreamsOnSync = checkStreams, PlayerNetworkCachingMs = 700, CheckConcurrency = slowChecks ? 1 : 20 });
+        if (slowChecks) (Server.DelayMs, _debounce) = (150, null);
         (Host, Vm) = Open();
     }
 
     public (AppHost, MainViewModel) Open()
     {
         var host = new AppHost(Dir);
-        return (host, new MainViewModel(host, Ui, Player, TimeSpan.FromMilliseconds(20)));
+        return (host, new MainViewModel(host, Ui, Player, _debounce));
     }
 
     /// <summary>Closes the window's objects as the program does and opens new ones on the same folder.</summary>

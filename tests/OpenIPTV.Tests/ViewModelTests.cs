@@ -66,11 +66,18 @@ public class ViewModelTests
     [Fact]
     public async Task Sync_now_fills_the_grid_and_the_history()
     {
-        using var rig = new VmRig();
+        using var rig = new VmRig(slowChecks: true);
+        rig.Vm.StatusFilter = "All";
         Assert.Equal(0, rig.Vm.MatchCount);
-        await rig.SyncAsync();
+        var finished = false;
+        rig.Host.Agent.RunFinished += _ => finished = true;
+        var sync = rig.SyncAsync();
+        // The merged channels show, and the totals move, while their streams are still being checked.
+        await Until(() => rig.Vm.Rows.Count == 30 && !rig.Vm.TotalsText.EndsWith("(0 active)") || finished);
+        Assert.False(finished);
+        await sync;
 
-        Assert.Equal(29, rig.Vm.MatchCount);
+        Assert.Equal("OpenIPTV/" + AppHost.Version, rig.Server.UserAgents["/list.m3u"]);
         await Until(() => rig.Vm.History.Runs.Count == 1);
         var run = rig.Vm.History.Runs[0];
         Assert.Equal(("manual", "ok", "30", "29/30 active"), (run.Trigger, run.Status, run.Channels, run.Checked));

@@ -14,8 +14,11 @@ public sealed class SyncAgent : IDisposable
     private const int HistoryCap = 200;
     /// <summary>How often the loop wakes to re-read the settings, so a new interval applies within this time.</summary>
     private static readonly TimeSpan WakeInterval = TimeSpan.FromSeconds(30);
-    /// <summary>Results are written per stream, but the UI is told at most this often.</summary>
-    private const long NotifyEveryMs = 300;
+    /// <summary>
+    /// Results are written per stream, but the UI is told at most this often: further apart than
+    /// the window's 800 ms catalog delay, which each notice restarts, so the grid refreshes while checks run.
+    /// </summary>
+    private const long NotifyEveryMs = 1000;
 
     private readonly CatalogService _catalog;
     private readonly JsonStore _store;
@@ -50,6 +53,9 @@ public sealed class SyncAgent : IDisposable
     }
 
     public SyncStatus Status { get { lock (_gate) return _status; } }
+
+    /// <summary>Sent with every harvest request; the host sets the program's name and version.</summary>
+    public string UserAgent { get; init; } = "OpenIPTV";
 
     public void Start() => _loop = Task.Run(LoopAsync);
 
@@ -106,6 +112,8 @@ public sealed class SyncAgent : IDisposable
             Harvest h;
             using (var http = new HttpClient())
             {
+                // GitHub's API refuses requests without a User-Agent.
+                http.DefaultRequestHeaders.UserAgent.ParseAdd(UserAgent);
                 var harvester = new Harvester(http, settings.GithubToken);
                 harvester.Log += Write;
                 h = await harvester.HarvestAllAsync(sources, ct);
