@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     private void ApplyFullscreen(bool on)
     {
         var chrome = on ? Visibility.Collapsed : Visibility.Visible;
-        foreach (var part in new UIElement[] { BottomBar, FilterPane, ListPane, DetailPane, PlayerControls })
+        foreach (var part in new UIElement[] { BottomBar, FilterPane, ListPane, DetailPane, PlayerControls, PlayerHeader })
             part.Visibility = chrome;
         if (Tabs.Template.FindName("HeaderPanel", Tabs) is UIElement tabHeaders) tabHeaders.Visibility = chrome;
         if (on)

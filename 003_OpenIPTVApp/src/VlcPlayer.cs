@@ -23,7 +23,9 @@ public sealed class VlcPlayer : IPlayer, IDisposable
             var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "VideoLAN", "VLC");
             LibVLCSharp.Shared.Core.Initialize(System.IO.Directory.Exists(dir) ? dir : null);
             _vlc = new LibVLC("--no-video-title-show");
-            _mp = new MediaPlayer(_vlc);
+            // libvlc's video window would otherwise take the mouse and keys, and the panel's
+            // double-click and the window's Esc would never arrive.
+            _mp = new MediaPlayer(_vlc) { EnableMouseInput = false, EnableKeyInput = false };
             // libvlc raises these on its own threads; the view model marshals them.
             _mp.Opening += (_, _) => Raise(PlayerState.Opening, null);
             _mp.Buffering += (_, e) => Raise(e.Cache >= 100 ? PlayerState.Playing : PlayerState.Buffering,
