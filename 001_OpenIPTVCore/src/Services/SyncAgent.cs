@@ -235,9 +235,9 @@ public sealed class SyncAgent : IDisposable
         if (all is null) return (0, "This channel is no longer in the catalog.");
         if (all.Count == 0) return (0, "This channel has no sources.");
         Write($"Re-checking {due.Count} of {all.Count} sources of {id}");
+        // CheckAsync has told the UI already.
         await CheckAsync(due, s, false, _stop.Token);
         _catalog.Save();
-        _catalog.NotifyChanged();
         var active = 0;
         _catalog.Update(_ => active = all.Count(x => x.Status == Availability.Active));
         return (active, $"{active} of {all.Count} sources work.");
