@@ -46,6 +46,9 @@ public class RuleTests
         Assert.Equal(["a", "b", "x"], pruned.Catalog.Channels.Keys.Order());
         Assert.Equal(["u1"], pruned.Catalog.Channels["a"].Streams.Select(s => s.Url));
         Assert.Equal((2, 2), (pruned.Removed, pruned.Streams));
+
+        var nsfwOff = CatalogMerger.Merge(pruned.Catalog, HarvestOf(("x", "u4", true)), new AppSettings(), prune: false, t1);
+        Assert.Equal(["a", "b"], nsfwOff.Catalog.Channels.Keys.Order());
     }
 
     [Fact]

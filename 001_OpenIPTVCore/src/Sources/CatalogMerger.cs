@@ -125,14 +125,15 @@ public static class CatalogMerger
 		cat.Channels[tvgId] = ch;
 	} // end foreach (tvgId)
 
-	// Channels the latest crawl didn't produce: keep them as-is unless pruning or blocklisted.
+	// Channels the latest crawl didn't produce: keep them as-is unless pruning, blocklisted or
+	// filtered as NSFW.
 	int unchanged = 0;
 	foreach ((string tvgId, Channel ch) in old.Channels)
 	{
 		if (cat.Channels.ContainsKey(tvgId)) { continue; }
-		// The blocklist also drops old channels the harvest did not produce, even when not
-		// pruning, and these count as removed.
-		if (prune || h.Blocklist.Contains(tvgId)) { unchanged++; continue; } // a stale catalog channel must not survive an explicit blocklist
+		// The blocklist and the NSFW filter also drop old channels the harvest did not keep, even
+		// when not pruning, and these count as removed.
+		if (prune || h.Blocklist.Contains(tvgId) || (ch.IsNsfw && !settings.IncludeNsfw)) { unchanged++; continue; } // a stale catalog channel must not survive an explicit blocklist or filter
 		cat.Channels[tvgId] = ch; // no longer exists upstream — preserved until the feed returns
 		total += ch.Streams.Count;
 	}
