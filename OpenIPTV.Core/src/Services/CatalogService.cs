@@ -214,7 +214,7 @@ public sealed class CatalogService
         }
     }
 
-    /// <summary>Detail of the channel for the details dialog (P9).</summary>
+    /// <summary>Detail of the channel for the details dialog.</summary>
     public ChannelDetail? Get(string id)
     {
         lock (_gate)
