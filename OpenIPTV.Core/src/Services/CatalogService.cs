@@ -10,17 +10,17 @@ namespace OpenIPTV.Core.Services;
 /// </summary>
 public sealed class CatalogService
 {
-    private readonly JsonStore store;
+    private readonly JsonStore _store;
     private Catalog _catalog = new();
     private readonly object _gate = new();
 
     public event Action? Changed;
 
-    public CatalogService(JsonStore store) => this.store = store;
+    public CatalogService(JsonStore store) => _store = store;
 
     public void Load()
     {
-        var c = store.LoadCatalog();
+        var c = _store.LoadCatalog();
         // Loading happens outside the lock so readers are not blocked by file I/O; only the
         // reference swap is locked.
         lock (_gate) _catalog = c;
@@ -33,7 +33,7 @@ public sealed class CatalogService
     {
         // Holding the lock while saving stops an Update from changing the catalog halfway through
         // serialisation.
-        lock (_gate) store.SaveCatalog(_catalog);
+        lock (_gate) _store.SaveCatalog(_catalog);
     }
 
     /// <summary>

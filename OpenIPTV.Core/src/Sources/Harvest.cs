@@ -53,7 +53,7 @@ public sealed class Harvest
     public Dictionary<(string Channel, string Feed), List<string>> FeedLanguages { get; } = [];
     public Dictionary<string, List<string>> MainFeedLanguages { get; } = [];
     /// <summary>Channel → the best-scoring reference logo.</summary>
-    public Dictionary<string, (long, string)> Logos { get; } = [];
+    public Dictionary<string, (long Score, string Url)> Logos { get; } = [];
     public Dictionary<string, ChannelRec> Channels { get; } = new(StringComparer.Ordinal);
     /// <summary>One record per channel and URL.</summary>
     public Dictionary<(string ChannelId, string Url), StreamRec> Streams { get; } = [];
@@ -91,7 +91,7 @@ public sealed class Harvest
         foreach (var (id, c) in Channels)
         {
             if (MainFeedLanguages.TryGetValue(id, out var main)) c.Languages.UnionWith(main);
-            if (Logos.TryGetValue(id, out var logo)) c.Logo.Offer(logo.Item2, int.MaxValue);
+            if (Logos.TryGetValue(id, out var logo)) c.Logo.Offer(logo.Url, int.MaxValue);
         }
         foreach (var s in Streams.Values)
         {

@@ -32,7 +32,7 @@ public static class Ingest
 
     private static string? Get(Dictionary<string, string> r, string key) => r.TryGetValue(key, out var v) ? v : null;
 
-    /// <summary>Ingest apex API tables (as downloaded by <see cref="ApexSource"/>).</summary>
+    /// <summary>Ingest apex API tables (as downloaded by <see cref="Harvester"/>).</summary>
     public static string Reference(Harvest h, string origin, int prio,
         Dictionary<string, List<Dictionary<string, string>>> data)
     {
@@ -91,7 +91,7 @@ public static class Ingest
             // digits.
             var q = score * 100000L + Math.Min(Long(Get(r, "width")), 99999);
             // Only a strictly higher q replaces the stored logo, so on a tie the first row wins.
-            if (!h.Logos.TryGetValue(cid, out var best) || q > best.Item1)
+            if (!h.Logos.TryGetValue(cid, out var best) || q > best.Score)
                 h.Logos[cid] = (q, url);
         }
 
