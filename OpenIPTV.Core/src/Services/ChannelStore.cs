@@ -1,3 +1,0 @@
-using OpenIPTV.Core.Models;
-
-namespace OpenIPTV.Core.Services;
