@@ -34,7 +34,7 @@ public partial class App : Application
         DispatcherUnhandledException += OnUnhandled;
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
             _host?.Store.AppendLog("Unhandled (background): " + args.ExceptionObject);
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) =>
+        TaskScheduler.UnobservedTaskException += (_, args) =>
         {
             _host?.Store.AppendLog("Unobserved task exception: " + args.Exception);
             // Marking it observed stops the exception from being rethrown when the finalizer runs.
@@ -122,7 +122,7 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    private void OnUnhandled(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    private void OnUnhandled(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
         _host?.Store.AppendLog("Unhandled: " + e.Exception);
         MessageBox.Show("Something went wrong:\n\n" + e.Exception.Message +

@@ -96,7 +96,7 @@ public static class LogoImage
                 if (GetUrl(image) == url && GetDecodeHeight(image) == height)
                     image.Source = bmp;
             }
-            void fail(object? s, System.Windows.Media.ExceptionEventArgs a)
+            void fail(object? s, ExceptionEventArgs a)
             {
                 bmp.DownloadCompleted -= done;
                 bmp.DownloadFailed -= fail;

@@ -81,9 +81,8 @@ public sealed class HistoryViewModel : ObservableObject
                 r.Checked > 0 ? $"{r.ActiveStreams:N0}/{r.Checked:N0} active" : "",
                 errs));
         }
-        // The null check is needed because the constructor calls Reload before ClearHistoryCommand
-        // exists… no: it is assigned first, but the check still guards any call made before
-        // assignment.
+        // The constructor assigns ClearHistoryCommand before its first Reload; the null check only
+        // guards a call made before that assignment.
         ClearHistoryCommand?.RaiseCanExecuteChanged();
     }
 }
