@@ -150,16 +150,16 @@ public sealed class CatalogService
         // Blank and repeated keys are dropped before the Name tail is appended; a key that is not
         // recognised falls back to Name as well, which only adds a redundant tie-breaker.
         var keys = sort.Where(f => !string.IsNullOrWhiteSpace(f)).Distinct();
-        foreach (var key in keys.Append("Name"))
+        foreach (var key in keys.Append(SortFields.Name))
         {
             Func<ChannelRow, string> selector = key switch
             {
-                "Category" => r => r.Categories,
-                "Language" => r => r.Languages,
-                "Country" => r => r.Country,
-                "Code" => r => r.CountryCode,
-                "Sources" => r => r.StreamCount.ToString("D6", System.Globalization.CultureInfo.InvariantCulture),
-                "Status" => r => ((int)r.Status).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                SortFields.Category => r => r.Categories,
+                SortFields.Language => r => r.Languages,
+                SortFields.Country => r => r.Country,
+                SortFields.Code => r => r.CountryCode,
+                SortFields.Sources => r => r.StreamCount.ToString("D6", System.Globalization.CultureInfo.InvariantCulture),
+                SortFields.Status => r => ((int)r.Status).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 _ => r => r.Name,
             };
             // Empty values last regardless of direction.
